@@ -13,6 +13,8 @@ public partial class GpuPage : UserControl
         ChartTitle.Text = "Память GPU";
         DetailsTitle.Text = "Графическая система";
         ChartNote.Text = "60 секунд, % от общего объёма (выделенная + общая память)";
+        DedicatedLegend.Foreground = new System.Windows.Media.SolidColorBrush(GpuChart.DedicatedLineColor);
+        TotalLegend.Foreground = new System.Windows.Media.SolidColorBrush(GpuChart.TotalLineColor);
     }
 
     public void Attach(GpuMonitor gpu)

@@ -101,4 +101,25 @@ public sealed class ServiceItem : INotifyPropertyChanged
 internal static class NativeServiceService
 {
     private static SlServiceInfo[] _buffer = new SlServiceInfo[512];
+
+    /// <summary>Все службы Win32; null — диспетчер служб недоступен.</summary>
+    public static unsafe List<(string Name, string DisplayName, uint State, uint StartType, uint Pid, uint Controls)>? GetServices()
+    {
+        int count, needed;
+        while (true)
+        {
+            fixed (SlServiceInfo* p = _buffer)
+                count = NativeMethods.sl_get_services(p, _buffer.Length, out needed);
+            if (count != -1) break;
+            _buffer = new SlServiceInfo[needed + 64];
+        }
+        if (count < 0) return null;
+
+        var list = new List<(string, string, uint, uint, uint, uint)>(count);
+        fixed (SlServiceInfo* p = _buffer)
+            for (int i = 0; i < count; i++)
+                list.Add((new string(p[i].Name), new string(p[i].DisplayName),
+                          p[i].State, p[i].StartType, p[i].Pid, p[i].Controls));
+        return list;
+    }
 }

@@ -83,6 +83,7 @@ public partial class ServicesPage : UserControl
     private async System.Threading.Tasks.Task Run(int action)
     {
         if (_vm == null || Selected is not { } item) return;
+        if (DemoGuard.Blocked(Window.GetWindow(this))) return;
         await _vm.ControlAsync(item, action);
     }
 }
