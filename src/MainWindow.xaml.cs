@@ -13,6 +13,7 @@ public partial class MainWindow : Window
     public MainWindow(LicenseManager license)
     {
         InitializeComponent();
+        ProcessesView.Attach(_processes);
         ServicesView.Attach(_services);
         GpuView.Attach(_gpu);
 
