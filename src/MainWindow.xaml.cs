@@ -15,6 +15,7 @@ public partial class MainWindow : Window
         InitializeComponent();
         ProcessesView.Attach(_processes);
         ServicesView.Attach(_services);
+        NetworkView.Attach(_network);
         GpuView.Attach(_gpu);
 
         var state = LicenseManager.IsDemoMode && LicenseManager.DemoEndsUtc is { } demoEnds
