@@ -258,7 +258,7 @@ public sealed class GpuMonitor : IDisposable
         SharedUsed = Sum(_shared);
 
         double d = Math.Max(1, (double)TotalMemory);
-        Push(DedicatedHistory, DedicatedUsed / d * 100);
+        Push(DedicatedHistory, DedicatedUsed / Math.Max(1, (double)DedicatedTotal) * 100);
         Push(TotalHistory, (DedicatedUsed + SharedUsed) / d * 100);
         Updated?.Invoke();
     }

@@ -12,7 +12,7 @@ public partial class GpuPage : UserControl
         InitializeComponent();
         ChartTitle.Text = "Память GPU";
         DetailsTitle.Text = "Графическая система";
-        ChartNote.Text = "60 секунд, % от общего объёма (выделенная + общая память)";
+        ChartNote.Text = "60 секунд, % от своего объёма: выделенная — от выделенной памяти, общая — от выделенной + общей";
         DedicatedLegend.Foreground = new System.Windows.Media.SolidColorBrush(GpuChart.DedicatedLineColor);
         TotalLegend.Foreground = new System.Windows.Media.SolidColorBrush(GpuChart.TotalLineColor);
     }
