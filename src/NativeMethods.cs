@@ -477,7 +477,7 @@ internal static unsafe partial class NativeMethods
     private static bool ReadTcpTable(AddressFamily family, List<(IPAddress, int, IPAddress, int, uint, uint)> rows)
     {
         const int TcpTableOwnerPidAll = 5;
-        int af = family == AddressFamily.InterNetwork ? 2 : 23;
+        int af = (int)family;
         int size = 0;
         GetExtendedTcpTable(null, ref size, true, af, TcpTableOwnerPidAll, 0);
         while (true)

@@ -259,7 +259,7 @@ public sealed class NetworkViewModel : IDisposable
     {
         3 or 4 => "Подключение", // SYN_SENT, SYN_RCVD
         5 => "Установлено",      // ESTABLISHED
-        11 => ClosedText,        // TIME_WAIT
+        TimeWait => ClosedText,  // TIME_WAIT
         _ => "Закрытие",
     };
 
