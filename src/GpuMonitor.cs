@@ -257,9 +257,8 @@ public sealed class GpuMonitor : IDisposable
         DedicatedUsed = Sum(_dedicated);
         SharedUsed = Sum(_shared);
 
-        double d = Math.Max(1, (double)TotalMemory);
         Push(DedicatedHistory, DedicatedUsed / Math.Max(1, (double)DedicatedTotal) * 100);
-        Push(TotalHistory, (DedicatedUsed + SharedUsed) / d * 100);
+        Push(TotalHistory, (DedicatedUsed + SharedUsed) / Math.Max(1, (double)TotalMemory) * 100);
         Updated?.Invoke();
     }
 

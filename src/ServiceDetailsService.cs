@@ -11,7 +11,6 @@ internal static class ServiceDetailsService
 {
     public static (Dictionary<string, string>? Data, int Rc) Get(string name)
     {
-        string? text;
         int rc;
         int needed;
         var buffer = new char[4096];
@@ -32,7 +31,7 @@ internal static class ServiceDetailsService
         }
 
         if (rc != 0) return (null, rc);
-        text = new string(buffer).TrimEnd('\0');
+        var text = new string(buffer).TrimEnd('\0');
 
         var map = new Dictionary<string, string>();
         foreach (var pair in text.Split('\n', StringSplitOptions.RemoveEmptyEntries))
