@@ -13,7 +13,7 @@ public sealed record GpuAdapterInfo(string Name, string Vendor, string DriverVer
     string DriverDate, string Chip, string Dac, string DeviceId, ulong DedicatedBytes);
 
 // ============================================================
-//  GpuChart — OnRender, как у ResourceChart: две линии,
+//  GpuChart — рисует в OnRender две линии,
 //  шкала 0–100 % (dedicated и total независимо).
 // ============================================================
 public sealed class GpuChart : FrameworkElement

@@ -1,6 +1,6 @@
 namespace SL_SysMonitor;
 
-// ── 每次列举捕获的连接快照 ──
+// ── снимок соединения, взятый при каждом опросе ──
 internal sealed record ConnectionSnapshot(
     uint    Pid,
     uint    State,
@@ -13,7 +13,7 @@ internal sealed record ConnectionSnapshot(
 
 internal static class NativeNetworkService
 {
-    // 复用缓冲区
+    // буфер переиспользуется между вызовами
     private static SlNetConnection[] _buffer = new SlNetConnection[1024];
 
     /// <summary>Исходящие TCP-соединения IPv4 и IPv6; null — таблица недоступна.</summary>

@@ -1,6 +1,6 @@
 namespace SL_SysMonitor;
 
-// ── 历史记录条目 ──
+// ── запись журнала в файле истории ──
 internal sealed record NetworkRecord(
     string ProcessName,
     uint   Pid,
@@ -12,4 +12,4 @@ internal sealed record NetworkRecord(
     bool   IsIpv6,
     DateTime FirstSeen,
     DateTime LastSeen,
-    int    Count);        // 出现次数
+    int    Count);        // сколько раз встречалось

@@ -22,7 +22,7 @@ public sealed class NetworkViewModel : IDisposable
     private const string ClosedText = "Завершено";
 
     private readonly Dictionary<string, NetworkEntry> _map = new();
-    private readonly Dictionary<string, TupleInfo> _tuples = new();   // снимок проекта; PID дрейфует между опросами
+    private readonly Dictionary<string, TupleInfo> _tuples = new();   // кортеж соединения → ключ записи; PID дрейфует между опросами
     private readonly Dictionary<string, string> _hostCache = new();
     private readonly SemaphoreSlim _dnsGate = new(4);
     private readonly object _ioLock = new();

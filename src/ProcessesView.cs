@@ -30,7 +30,7 @@ public sealed class ProcessesViewModel : IDisposable
         _timer.Tick += async (_, _) => await UpdateAsync();
     }
 
-    /// <summary>Общий объём оперативной памяти, к которой эталонится % памяти.</summary>
+    /// <summary>Общий объём оперативной памяти, от которого считается % памяти.</summary>
     public double TotalMemoryMb { get; }
 
     public bool IsActive

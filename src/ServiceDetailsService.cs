@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace SL_SysMonitor;
 
 /// <summary>
-/// Полная конфигурация службы по управляющему агенту: тип, зависимости,
+/// Полная конфигурация службы от диспетчера служб: тип, зависимости,
 /// учётная запись, действия при сбое.
 /// </summary>
 internal static class ServiceDetailsService

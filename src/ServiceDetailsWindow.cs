@@ -6,7 +6,7 @@ using System.Windows.Controls;
 namespace SL_SysMonitor;
 
 /// <summary>
-/// Подробные свойства службы: конфигурация из управляющего агента
+/// Подробные свойства службы: конфигурация от диспетчера служб
 /// (тип, зависимости, учётная запись, действия при сбое).
 /// </summary>
 public sealed class ServiceDetailsWindow : Window
